@@ -25,8 +25,8 @@ internal class Program
 
         // The token must be obtained before any operation, because it initialises the shared
         // TaxApiService instance. The memory id "A112A1" selects the sandbox endpoint, and every
-        // other id selects the production endpoint.
-        await GetTokenAsync(memoryId == "A112A1" ? "https://sandboxrc.tax.gov.ir/req/api/" : "https://tp.tax.gov.ir/req/api/", privateKey, memoryId);
+        // other id selects the production endpoint. TAX_API_URL, when set, takes the place of both.
+        await GetTokenAsync(Environment.GetEnvironmentVariable("TAX_API_URL") ?? (memoryId == "A112A1" ? "https://sandboxrc.tax.gov.ir/req/api/" : "https://tp.tax.gov.ir/req/api/"), privateKey, memoryId);
 
         if (operationType == "SEND")
         {
@@ -160,8 +160,8 @@ internal class Program
         }
         else if (operationType == "SERVICESTUFF")
         {
-            var searchDto = new SearchDto(1, 20);
-            var result = await TaxApiService.Instance.TaxApis.GetServiceStuffListAsync(searchDto);
+            var result = await GetServiceStuffListAsync(1, 20);
+            Console.WriteLine(JsonConvert.SerializeObject(result));
         }
         else if (operationType == "ECONOMICCODE")
         {
