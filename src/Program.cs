@@ -26,7 +26,7 @@ internal class Program
         // The token must be obtained before any operation, because it initialises the shared
         // TaxApiService instance. The memory id "A112A1" selects the sandbox endpoint, and every
         // other id selects the production endpoint. TAX_API_URL, when set, takes the place of both.
-        await GetTokenAsync(Environment.GetEnvironmentVariable("TAX_API_URL") ?? (memoryId == "A112A1" ? "https://sandboxrc.tax.gov.ir/req/api/" : "https://tp.tax.gov.ir/req/api/"), privateKey, memoryId);
+        if (!await GetTokenAsync(Environment.GetEnvironmentVariable("TAX_API_URL") ?? (memoryId == "A112A1" ? "https://sandboxrc.tax.gov.ir/req/api/" : "https://tp.tax.gov.ir/req/api/"), privateKey, memoryId)) return;
 
         if (operationType == "SEND")
         {
@@ -53,7 +53,7 @@ internal class Program
             // else is written.
             if (result.Status != 200)
             {
-                var errors = (result.Body.Errors.Select(x => x.Detail)).ToList();
+                var errors = (result.Body?.Errors?.Select(x => x.Detail) ?? Enumerable.Empty<string>()).ToList();
 
                 var errorMessage = string.Join(", ", errors.ToArray());
                 Console.WriteLine($"error: {result.Status}:{errorMessage}");
@@ -179,10 +179,10 @@ internal class Program
 
     /// <summary>
     /// Initialises the API client with the memory id, private key and endpoint, then fetches server
-    /// information and a token, in that order. Errors are printed, not rethrown, so Main goes on to
-    /// run the operation anyway.
+    /// information and a token, in that order. Errors are printed, not rethrown, and false tells Main
+    /// not to run the operation.
     /// </summary>
-    private static async Task GetTokenAsync(string taxApi, string privateKey, string memoryId)
+    private static async Task<bool> GetTokenAsync(string taxApi, string privateKey, string memoryId)
     {
         try
         {
@@ -194,6 +194,7 @@ internal class Program
             await TaxApiService.Instance.TaxApis.GetServerInformationAsync();
 
             await TaxApiService.Instance.TaxApis.RequestTokenAsync();
+            return true;
         }
         catch (Exception e)
         {
@@ -203,9 +204,10 @@ internal class Program
             if (e.Message.ToLower().Contains("object reference"))
             {
                 Console.WriteLine("error: خطا در اتصال به سامانه مودیان : شناسه حافظه مالیاتی یا کلید خصوصی معتبر نیست");
-                return;
+                return false;
             }
             Console.WriteLine($"error: خطا در اتصال به سامانه مودیان {e.Message}");
+            return false;
         }
     }
 

@@ -16,11 +16,7 @@ public sealed class TaxServerFixture : IDisposable
 
     public TaxServerFixture()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-
+        var port = FreePort();
         Url = $"http://127.0.0.1:{port}/req/api/";
         _server = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "TaxServer.dll"), "--urls", $"http://127.0.0.1:{port}"])
         {
@@ -48,6 +44,15 @@ public sealed class TaxServerFixture : IDisposable
     public string Url { get; }
 
     public void Dispose() => _server.Kill();
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 }
 
 public class ProgramTests(TaxServerFixture server) : IClassFixture<TaxServerFixture>
@@ -89,6 +94,28 @@ public class ProgramTests(TaxServerFixture server) : IClassFixture<TaxServerFixt
             rows.Select(row => $"{row["FactorSerial"]} {row["FactorType"]} {row["TaxId"]}"));
         Assert.All(rows, row => Assert.NotEmpty((string)row["ReferenceNumber"]!));
         Assert.StartsWith("error: 400:", Run(server.Url, "SEND", "A112A1", Key, Write("[]")).Output);
+
+        // A server that gives a token but answers the invoices with 500 and no body.
+        using var bare = new HttpListener();
+        var url = $"http://127.0.0.1:{TaxServerFixture.FreePort()}/req/api/";
+        var bodies = new Dictionary<string, string>
+        {
+            ["server-information"] = "{\"result\":0}", ["token"] = "{\"result\":\"t\"}",
+            ["fiscal-information/A112A1"] = "{\"result\":{\"economicCode\":\"14003778990\"}}"
+        };
+        bare.Prefixes.Add(url);
+        bare.Start();
+        _ = Task.Run(() =>
+        {
+            while (true)
+            {
+                var context = bare.GetContext();
+                var found = bodies.TryGetValue(context.Request.Url!.AbsolutePath[9..], out var body);
+                context.Response.StatusCode = found ? 200 : 500;
+                context.Response.Close(System.Text.Encoding.UTF8.GetBytes(body ?? ""), false);
+            }
+        });
+        Assert.Equal(("error: 500:\n", ""), Run(url, "SEND", "A112A1", Key, Write(new JArray(Invoice("1003", "")).ToString())));
     }
 
     [Fact]

@@ -58,14 +58,15 @@ public class TaxApis(string memoryId, SignatoryConfig signatoryConfig, HttpClien
     }
 
     /// <summary>
-    /// Throws when the status is not 200, with the server's error details as the message.
+    /// Throws when the status is not 200, with the server's error details as the message, or the
+    /// status when the body has none.
     /// </summary>
     private async Task<ResponseBody<T>> GetBodyAsync<T>(string path, object content)
     {
         var response = await CallAsync<T>(path, content);
         if (response.Status != 200)
         {
-            throw new HttpRequestException(string.Join(", ", response.Body.Errors.Select(x => x.Detail)));
+            throw new HttpRequestException(string.Join(", ", response.Body?.Errors?.Select(x => x.Detail) ?? [response.Status.ToString()]));
         }
 
         return response.Body;
