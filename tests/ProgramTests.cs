@@ -110,7 +110,7 @@ public class ProgramTests(TaxServerFixture server) : IClassFixture<TaxServerFixt
             while (true)
             {
                 var context = bare.GetContext();
-                var found = bodies.TryGetValue(context.Request.Url!.AbsolutePath[9..], out var body);
+                var found = bodies.TryGetValue(context.Request.Url!.AbsolutePath.Replace("/req/api/", ""), out var body);
                 context.Response.StatusCode = found ? 200 : 500;
                 context.Response.Close(System.Text.Encoding.UTF8.GetBytes(body ?? ""), false);
             }
