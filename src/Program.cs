@@ -96,11 +96,11 @@ internal class Program
         }
         else if (operationType == "INQUIRY")
         {
-            var taxIdList = new List<string>();
+            var referenceNumberList = new List<string>();
 
             try
             {
-                taxIdList = JsonConvert.DeserializeObject<List<string>>(File.ReadAllText(input));
+                referenceNumberList = JsonConvert.DeserializeObject<List<string>>(File.ReadAllText(input));
                 File.Delete(input);
             }
             catch (Exception e)
@@ -110,7 +110,7 @@ internal class Program
 
             try
             {
-                var inquiryList = await TaxApiService.Instance.TaxApis.InquiryByReferenceIdAsync(taxIdList);
+                var inquiryList = await TaxApiService.Instance.TaxApis.InquiryByReferenceIdAsync(referenceNumberList);
                 var resultList = new List<InquiryResultDto>();
 
                 foreach (var item in inquiryList)
