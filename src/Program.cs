@@ -258,10 +258,10 @@ internal class Program
     {
         // The timestamp comes back as a UTC DateTime (offset zero), not local time, so the id is
         // built from the UTC clock time of the invoice.
-        var currentSystemTime = ConvertTimeStampToDateTime(date);
+        var invoiceTime = ConvertTimeStampToDateTime(date);
         var innoLong = long.Parse(inno);
 
-        return TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(memoryId,innoLong, currentSystemTime);
+        return TaxApiService.Instance.TaxIdGenerator.GenerateTaxId(memoryId,innoLong, invoiceTime);
     }
 
     /// <summary>
