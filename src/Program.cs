@@ -55,12 +55,12 @@ internal class Program
             {
                 var errors = (result.Body?.Errors?.Select(x => x.Detail) ?? Enumerable.Empty<string>()).ToList();
 
-                var errorMessage = string.Join(", ", errors.ToArray());
+                var errorMessage = string.Join(", ", errors);
                 Console.WriteLine($"error: {result.Status}:{errorMessage}");
                 return;
             }
 
-            var responses = result?.Body?.Result;
+            var responses = result.Body?.Result;
 
             if (responses != null)
             {
